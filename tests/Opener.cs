@@ -55,6 +55,18 @@ sealed class Opener : IDisposable
         return path;
     }
 
+    // Writes the registry key with an InstallationPath that holds the client's file, a script that leaves a
+    // mark when it runs, and returns the mark's path.
+    public string Install(string key, string fileName)
+    {
+        key = key.Replace('\\', '/').ToLowerInvariant();
+        string client = Write(Path.Combine("installed", key, fileName), "#!/bin/sh\ntouch \"$0.ran\"\n");
+        File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Write(Path.Combine("registry/LocalMachine", key, "values.xml"),
+            $"<values><value name=\"InstallationPath\" type=\"string\">{Path.GetDirectoryName(client)}</value></values>");
+        return client + ".ran";
+    }
+
     // Runs the program on one argument and returns the messages the client got, each with its newline.
     public string[] Open(string arg)
     {
@@ -62,6 +74,7 @@ sealed class Opener : IDisposable
         var start = new ProcessStartInfo("mono", new[] { Path.Combine(Top, "src/bin/Debug/net48/OxygenOpen.exe"), arg });
         start.Environment["userprofile"] = Folder;
         start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+        start.Environment["LD_PRELOAD"] = Path.Combine(Top, "stubs/libkernel32.so");
         using Process process = Process.Start(start);
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
