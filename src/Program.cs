@@ -44,6 +44,7 @@ namespace OxygenOpen
         private static readonly String CLOUD_FILE_EXTENSION = ".cloudx";
         private static readonly String CLOUD_FOLDER_EXTENSION = ".cloudfx";
         private static readonly String SPACE_FOLDER_EXTENSION = ".space";
+        private static readonly String CLOUD_INVITE_FILE_EXTENSION = ".cloudinvite";
         private static readonly String WELDERIX_INSTALLATION_PATH_REG_KEY = @"SOFTWARE\welderix";
         private static readonly String OXYGEN_INSTALLATION_PATH_REG_KEY = @"SOFTWARE\Oxygen Enterprise";
         private static readonly String TESTMULE_INSTALLATION_PATH_REG_KEY = @"SOFTWARE\testmule";
@@ -352,6 +353,8 @@ namespace OxygenOpen
                         string message = String.Format("0:::{0}\n", serializer.Serialize(fileData), trackingFileData.idPath, trackingFileData.trackingFilePath);
                         SendMessage(port, message);
                     }
+                } else if (CLOUD_INVITE_FILE_EXTENSION.Equals(extension)) {
+                    HandleCloudInviteFile(args[0], GetTrackingFileDataFromPath(Path.GetDirectoryName(args[0])) != null);
                 }
             } catch (Exception) {
             }
