@@ -21,7 +21,8 @@ sealed class Opener : IDisposable
     public Opener()
     {
         listener.Start();
-        Task.Run(() => {
+        // A thread of its own, so that a busy thread pool never leaves the program waiting for the reply.
+        Task.Factory.StartNew(() => {
             while (true) {
                 using TcpClient client = listener.AcceptTcpClient();
                 NetworkStream stream = client.GetStream();
@@ -32,7 +33,7 @@ sealed class Opener : IDisposable
                 messages.Enqueue(Encoding.UTF8.GetString(message.ToArray()));
                 stream.Write(Encoding.UTF8.GetBytes("ok"));
             }
-        });
+        }, TaskCreationOptions.LongRunning);
     }
 
     public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
