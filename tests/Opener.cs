@@ -27,8 +27,12 @@ sealed class Opener : IDisposable
                 using TcpClient client = listener.AcceptTcpClient();
                 NetworkStream stream = client.GetStream();
                 List<byte> message = new List<byte>();
-                for (int b = stream.ReadByte(); b >= 0; b = b == '\n' ? -1 : stream.ReadByte()) {
+                int b;
+                while ((b = stream.ReadByte()) >= 0) {
                     message.Add((byte)b);
+                    if (b == '\n') {
+                        break;
+                    }
                 }
                 messages.Enqueue(Encoding.UTF8.GetString(message.ToArray()));
                 stream.Write(Encoding.UTF8.GetBytes("ok"));
