@@ -164,7 +164,8 @@ namespace OxygenOpen
 
         private static String GetProductFromBinaryPath(String hiddenProductFolderName, String binaryPath)
         {
-            String folderPath = Path.GetDirectoryName(binaryPath);
+            // An empty path, from a process that cannot be opened, has no folder to climb.
+            String folderPath = string.Empty.Equals(binaryPath) ? null : Path.GetDirectoryName(binaryPath);
 
             // This climbs from the binary's folder toward the root, looking for the first ancestor
             // whose name contains the hidden product folder name.
@@ -297,19 +298,20 @@ namespace OxygenOpen
 
         private static void SendMessage(int port, String message)
         {
-            Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            sender.Connect(IPAddress.Parse("127.0.0.1"), port);
-            // The timeout is set after Connect, so it bounds only the reply wait. Connect itself
-            // uses the system default.
-            sender.ReceiveTimeout = 2000;
-            byte[] sendData = Encoding.UTF8.GetBytes(message);
-            int sent = sender.Send(sendData);
-            byte[] data = new byte[1024];
-            // This waits for any reply (or the 2 s timeout) before closing, so the client receives
-            // the whole request first. A timeout throws a SocketException.
-            int recv = sender.Receive(data);
-            sender.Shutdown(SocketShutdown.Both);
-            sender.Close();
+            using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
+                sender.Connect(IPAddress.Parse("127.0.0.1"), port);
+                // The timeout is set after Connect, so it bounds only the reply wait. Connect itself
+                // uses the system default.
+                sender.ReceiveTimeout = 2000;
+                byte[] sendData = Encoding.UTF8.GetBytes(message);
+                int sent = sender.Send(sendData);
+                byte[] data = new byte[1024];
+                // This waits for any reply (or the 2 s timeout) before closing, so the client receives
+                // the whole request first. A timeout throws a SocketException.
+                int recv = sender.Receive(data);
+                sender.Shutdown(SocketShutdown.Both);
+                sender.Close();
+            }
         }
 
         static void Main(string[] args)
