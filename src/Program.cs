@@ -304,11 +304,11 @@ namespace OxygenOpen
                 // uses the system default.
                 sender.ReceiveTimeout = 2000;
                 byte[] sendData = Encoding.UTF8.GetBytes(message);
-                int sent = sender.Send(sendData);
+                sender.Send(sendData);
                 byte[] data = new byte[1024];
                 // This waits for any reply (or the 2 s timeout) before closing, so the client receives
                 // the whole request first. A timeout throws a SocketException.
-                int recv = sender.Receive(data);
+                sender.Receive(data);
                 sender.Shutdown(SocketShutdown.Both);
                 sender.Close();
             }
@@ -350,9 +350,7 @@ namespace OxygenOpen
                         fileData["paths"] = new ArrayList(new[] { args[0] });
                         fileData["idPath"] = trackingFileData.idPath;
                         fileData["trackingFilePath"] = trackingFileData.trackingFilePath;
-                        // Only the first format argument is used, so the message is "0:::"
-                        // followed by the JSON and a newline.
-                        string message = String.Format("0:::{0}\n", serializer.Serialize(fileData), trackingFileData.idPath, trackingFileData.trackingFilePath);
+                        string message = String.Format("0:::{0}\n", serializer.Serialize(fileData));
                         SendMessage(port, message);
                     }
                 } else if (CLOUD_INVITE_FILE_EXTENSION.Equals(extension)) {
