@@ -184,11 +184,11 @@ namespace OxygenOpen
                     break;
                 }
 
-                using (StreamReader instanceIndexReader = new StreamReader(Path.Combine(folderPath, "product.conf")))
+                using (StreamReader productConfReader = new StreamReader(Path.Combine(folderPath, "product.conf")))
                 {
                     // Only the first line of product.conf is used. An empty file makes ReadLine
                     // return null, and the NullReferenceException reaches the caller.
-                    return instanceIndexReader.ReadLine().TrimEnd().Replace("\r\n", "").Replace("\n", "").Replace("\r", "");
+                    return productConfReader.ReadLine().TrimEnd().Replace("\r\n", "").Replace("\n", "").Replace("\r", "");
                 }
             }
             return string.Empty;
